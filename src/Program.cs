@@ -67,7 +67,7 @@ internal static class Program
         if (string.IsNullOrWhiteSpace(pathEnv))
             return null;
 
-        foreach (var raw in pathEnv.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var raw in pathEnv.Split(';', StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim()))
         {
             if (string.IsNullOrWhiteSpace(raw))
                 continue;

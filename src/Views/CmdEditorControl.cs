@@ -79,6 +79,9 @@ public sealed class CmdEditorControl : UserControl
         _editor.MouseMove += Editor_MouseMove;
         _editor.MouseUp += Editor_MouseUp;
         _editor.SelectionChanged += (_, _) => UpdateTokenHelp();
+        // Mono resets the colours while it creates the box's handle, so they are painted again
+        // once that is done.
+        _editor.HandleCreated += (_, _) => _editor.BeginInvoke(new Action(() => ApplyTheme(_theme)));
 
         Controls.Add(_editor);
 
@@ -122,8 +125,13 @@ public sealed class CmdEditorControl : UserControl
         _theme = theme;
         _editor.BackColor = theme.EditorBackColor;
         _editor.ForeColor = theme.EditorForeColor;
-        // Empty text has nothing to colour.
-        if (_editor.Text.Length > 0) ApplyHighlighting();
+        // Empty text has nothing to colour. Recolouring is no edit and moves no caret of the user.
+        if (_editor.Text.Length > 0)
+        {
+            _updating = true;
+            ApplyHighlighting();
+            _updating = false;
+        }
     }
 
     private void Editor_TextChanged(object? sender, EventArgs e)
@@ -275,22 +283,36 @@ public sealed class CmdEditorControl : UserControl
     private void Editor_MouseMove(object? sender, MouseEventArgs e)
     {
         var charIndex = _editor.GetCharIndexFromPosition(e.Location);
-        var token = GetTokenAt(charIndex);
-        // Lookup ignores case, so "CMD" shows the help for "cmd". Anything not in TokenHelp clears
-        // the tip.
-        if (token != null && TokenHelp.TryGetValue(token, out var help))
-        {
-            _tooltip.SetToolTip(_editor, token + ": " + help);
-        }
-        else
-        {
-            _tooltip.SetToolTip(_editor, string.Empty);
-        }
+        // Anything not in TokenHelp clears the tip.
+        _tooltip.SetToolTip(_editor, HelpFor(GetTokenAt(charIndex)) ?? string.Empty);
     }
 
+    /// <summary>
+    /// Shows the hover help beside the caret while it stands on a known token. At the end of the
+    /// text the last character is looked at, so help follows a token just typed.
+    /// </summary>
     private void UpdateTokenHelp()
     {
+        // Highlighting moves the selection while it paints; only the user's caret counts.
+        if (_updating) return;
+
+        var help = HelpFor(GetTokenAt(Math.Min(_editor.SelectionStart, _editor.TextLength - 1)));
+        if (help is null)
+        {
+            _tooltip.Hide(_editor);
+            return;
+        }
+
+        var caret = _editor.GetPositionFromCharIndex(_editor.SelectionStart);
+        _tooltip.Show(help, _editor, caret.X, caret.Y + _editor.Font.Height);
     }
+
+    /// <summary>
+    /// The tip for a token, or null when it has no help. Lookup ignores case, so "CMD" shows the
+    /// help for "cmd".
+    /// </summary>
+    internal static string? HelpFor(string? token) =>
+        token != null && TokenHelp.TryGetValue(token, out var help) ? token + ": " + help : null;
 
     /// <summary>
     /// Grows outward from index over token characters. With "ab cd" and index 2 (the space), the

@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.RegularExpressions;
 using System.IO;
 using ManagerUiMvc.CmdEditing;
 using ManagerUiMvc.Models;
@@ -872,6 +873,8 @@ public sealed class MainForm : Form, IManagerView
             Font = new Font("Consolas", 9f)
         };
         tab.Controls.Add(output);
+        // Docked after the top panel, so the panel does not cover the first lines of output.
+        output.BringToFront();
 
         btnEditIni.Click += (_, _) =>
         {
@@ -1524,7 +1527,7 @@ public sealed class MainForm : Form, IManagerView
         {
             // Every $f, in either case, becomes the quoted path. Example: the template code --wait
             // $f with C:\a b\x.ini gives code --wait "C:\a b\x.ini".
-            cmdLine = editorTemplate.Replace("$f", "\"" + normalizedFile + "\"", StringComparison.OrdinalIgnoreCase);
+            cmdLine = Regex.Replace(editorTemplate, @"\$f", _ => "\"" + normalizedFile + "\"", RegexOptions.IgnoreCase);
         }
         else
         {
@@ -1744,10 +1747,11 @@ public sealed class MainForm : Form, IManagerView
         _txtShellIni.ScrollBars = ScrollBars.Vertical;
         _txtShellIni.Dock = DockStyle.Fill;
         iniBlock.Controls.Add(_txtShellIni);
+        _txtShellIni.BringToFront();
 
         // Z-order decides the docking order between the Top-docked grid and the Fill-docked ini
-        // block in Panel2. Changing it changes which one gets its space first.
-        layout.BringToFront();
+        // block in Panel2. The front one is docked last, so the ini block gets the space left.
+        iniBlock.BringToFront();
 
         // Every field change goes through RaiseShellEdited, so ShellEditor assignments stay
         // silent.

@@ -1,0 +1,7 @@
+namespace ManagerUiMvc.Services;
+
+public enum ThemeMode
+{
+    Light,
+    Dark
+}
