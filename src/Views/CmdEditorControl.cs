@@ -72,6 +72,8 @@ public sealed class CmdEditorControl : UserControl
     {
         _editor.Dock = DockStyle.Fill;
         _editor.Multiline = true;
+        // Without it Tab moves the focus and never reaches Editor_KeyDown.
+        _editor.AcceptsTab = true;
         _editor.ScrollBars = RichTextBoxScrollBars.Vertical;
         _editor.Font = new Font("Consolas", 10f);
         _editor.TextChanged += Editor_TextChanged;

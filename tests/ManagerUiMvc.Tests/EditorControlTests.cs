@@ -1,3 +1,4 @@
+using System.Reflection;
 using ManagerUiMvc.CmdEditing;
 using ManagerUiMvc.Services;
 using ManagerUiMvc.Views;
@@ -48,6 +49,23 @@ public sealed class EditorControlTests
         Assert.Equal(ThemeColors.Light.HighlightString.ToArgb(), ColourAt(editor, 6));
         Assert.Equal(ThemeColors.Light.HighlightVariable.ToArgb(), ColourAt(editor, 10));
         Assert.Equal(ThemeColors.Light.HighlightComment.ToArgb(), ColourAt(editor, 15));
+    }
+
+    [Fact]
+    public void TabInsertsFourSpacesInTheCmdEditor()
+    {
+        using var form = new Form();
+        var editor = new CmdEditorControl();
+        Show(form, editor);
+        var box = editor.Controls[0];
+        box.Focus();
+
+        // As the message loop does: a key the focus navigation takes is not dispatched to the box.
+        var keyDown = Message.Create(box.Handle, 0x100, (IntPtr)Keys.Tab, IntPtr.Zero);
+        Assert.False(box.PreProcessMessage(ref keyDown));
+        typeof(Control).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(box, [keyDown]);
+
+        Assert.Equal("    ", editor.EditorText);
     }
 
     [Fact]
