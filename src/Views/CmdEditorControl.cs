@@ -20,6 +20,10 @@ public sealed class CmdEditorControl : UserControl
     /// </summary>
     private bool _updating;
     private ThemeColors _theme = ThemeColors.Light;
+    /// <summary>
+    /// The painted text keeps the font it is given, so these live as long as the control.
+    /// </summary>
+    private readonly System.Collections.Generic.Dictionary<FontStyle, Font> _styleFonts = new();
 
     /// <summary>
     /// Keyword groups match whole words in any case, so "ECHO" is coloured and "echoes" is not.
@@ -174,6 +178,8 @@ public sealed class CmdEditorControl : UserControl
     {
         // Built anew on each right-click. Each leaf inserts its token string verbatim.
         var menu = new ContextMenuStrip();
+        // Disposed once the click that closed it has been handled, so its handles do not pile up.
+        menu.Closed += (_, _) => BeginInvoke(new Action(menu.Dispose));
 
         var fileMenu = new ToolStripMenuItem("File tokens");
         AddTokenItem(fileMenu, "$f", "Full file path");
@@ -310,11 +316,13 @@ public sealed class CmdEditorControl : UserControl
     }
 
     /// <summary>
-    /// The tip for a token, or null when it has no help. Lookup ignores case, so "CMD" shows the
-    /// help for "cmd".
+    /// The tip for a token, or null when it has no help. A $ token keeps its case, since $c and $C
+    /// differ; a word is looked up in lower case, so "CMD" shows the help for "cmd".
     /// </summary>
     internal static string? HelpFor(string? token) =>
-        token != null && TokenHelp.TryGetValue(token, out var help) ? token + ": " + help : null;
+        token != null && TokenHelp.TryGetValue(token.StartsWith("$") ? token : token.ToLowerInvariant(), out var help)
+            ? token + ": " + help
+            : null;
 
     /// <summary>
     /// Grows outward from index over token characters. With "ab cd" and index 2 (the space), the
@@ -375,6 +383,12 @@ public sealed class CmdEditorControl : UserControl
 
     private void HighlightMatches(Regex[] patterns, string text, Color color, FontStyle style)
     {
+        // One font a style serves every repaint; a new one a match would pile up while typing.
+        if (!_styleFonts.TryGetValue(style, out var font))
+        {
+            font = _styleFonts[style] = new Font(_editor.Font, style);
+        }
+
         foreach (var regex in patterns)
         {
             foreach (System.Text.RegularExpressions.Match match in regex.Matches(text))
@@ -383,16 +397,17 @@ public sealed class CmdEditorControl : UserControl
                 _editor.SelectionColor = color;
                 // The style replaces any earlier one, so a bold $f inside a comment ends up italic
                 // only.
-                _editor.SelectionFont = new Font(_editor.Font, style);
+                _editor.SelectionFont = font;
             }
         }
     }
 
     /// <summary>
-    /// Hover help keyed by the exact text GetTokenAt returns, compared without regard to case.
+    /// Hover help keyed by the exact text GetTokenAt returns. Keys compare by case, so pairs such
+    /// as $d and $D keep their own help.
     /// </summary>
     private static readonly System.Collections.Generic.Dictionary<string, string> TokenHelp =
-        new(StringComparer.OrdinalIgnoreCase)
+        new(StringComparer.Ordinal)
     {
         ["$f"]   = "Full path of the current input item.",
         ["$p"]   = "Directory path of the current input item.",

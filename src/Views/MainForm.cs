@@ -412,12 +412,14 @@ public sealed class MainForm : Form, IManagerView
         set
         {
             // Hyphens are removed from both sides before comparing, so "utf-8" and "utf8" both
-            // check Utf-8, and "UTF-16LE" checks Utf-16LE. A value that matches no button leaves
-            // all three unchecked, and the getter then reports "ansi". Null is treated as "ansi".
+            // check Utf-8, and "UTF-16LE" and the documented "utf16" check Utf-16LE. A value that
+            // matches no button leaves all three unchecked, and the getter then reports "ansi".
+            // Null is treated as "ansi".
             var v = value?.Replace("-", "").ToLowerInvariant() ?? "ansi";
             foreach (var rb in _grpShellOutputType.Controls.OfType<RadioButton>())
             {
-                rb.Checked = rb.Text.Replace(" ", "").Replace("-", "").ToLowerInvariant() == v;
+                var text = rb.Text.Replace(" ", "").Replace("-", "").ToLowerInvariant();
+                rb.Checked = text == v || text == v + "le";
             }
         }
     }
@@ -581,7 +583,8 @@ public sealed class MainForm : Form, IManagerView
     /// </summary>
     public void ShowCommandTestOutput(string commandName, string output)
     {
-        var form = new Form
+        using var font = new Font("Consolas", 9f);
+        using var form = new Form
         {
             Text = $"Command Test: {commandName}",
             Width = 800,
@@ -595,7 +598,7 @@ public sealed class MainForm : Form, IManagerView
             ReadOnly = true,
             ScrollBars = ScrollBars.Both,
             WordWrap = false,
-            Font = new Font("Consolas", 9f),
+            Font = font,
             Dock = DockStyle.Fill,
             Text = output
         };
@@ -1171,6 +1174,10 @@ public sealed class MainForm : Form, IManagerView
         };
         wrapper.Controls.Add(txtTopic);
 
+        // Made once: the topic box keeps the fonts of its runs.
+        var headingFont = new Font(txtTopic.Font, FontStyle.Bold);
+        var bodyFont = new Font(txtTopic.Font, FontStyle.Regular);
+
         void ShowTopic(string? topicKey)
         {
             txtTopic.Clear();
@@ -1183,19 +1190,19 @@ public sealed class MainForm : Form, IManagerView
 
             // SelectionFont is set before each AppendText so the appended run takes the bold
             // heading or the regular body style.
-            txtTopic.SelectionFont = new Font(txtTopic.Font, FontStyle.Bold);
+            txtTopic.SelectionFont = headingFont;
             txtTopic.AppendText("Overview\r\n");
-            txtTopic.SelectionFont = new Font(txtTopic.Font, FontStyle.Regular);
+            txtTopic.SelectionFont = bodyFont;
             txtTopic.AppendText(info.Overview + "\r\n\r\n");
 
-            txtTopic.SelectionFont = new Font(txtTopic.Font, FontStyle.Bold);
+            txtTopic.SelectionFont = headingFont;
             txtTopic.AppendText("Details\r\n");
-            txtTopic.SelectionFont = new Font(txtTopic.Font, FontStyle.Regular);
+            txtTopic.SelectionFont = bodyFont;
             txtTopic.AppendText(info.Details + "\r\n\r\n");
 
-            txtTopic.SelectionFont = new Font(txtTopic.Font, FontStyle.Bold);
+            txtTopic.SelectionFont = headingFont;
             txtTopic.AppendText("Sample\r\n");
-            txtTopic.SelectionFont = new Font(txtTopic.Font, FontStyle.Regular);
+            txtTopic.SelectionFont = bodyFont;
             txtTopic.AppendText(info.Sample + "\r\n");
         }
 
@@ -1449,11 +1456,11 @@ public sealed class MainForm : Form, IManagerView
                     // "shell." is six characters long, so [shell.dummy] reports profile name =
                     // dummy. An exact match in SectionExplanations is tried before this prefix
                     // test.
-                    exp = "Section: " + SectionExplanations["shell."] + " (profile name = " + currentSection[6..] + ").";
+                    exp = "Section: " + SectionExplanations["shell."] + " (profile name = " + System.Net.WebUtility.HtmlEncode(currentSection[6..]) + ").";
                 }
                 else
                 {
-                    exp = "Command section: per-item commands invoked when '" + currentSection + "' is passed on the command line.";
+                    exp = "Command section: per-item commands invoked when '" + System.Net.WebUtility.HtmlEncode(currentSection) + "' is passed on the command line.";
                 }
             }
             else

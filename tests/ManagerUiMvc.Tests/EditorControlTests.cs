@@ -69,9 +69,11 @@ public sealed class EditorControlTests
     }
 
     [Fact]
-    public void CmdHelpKnowsTokensInAnyCase()
+    public void CmdHelpIgnoresTheCaseOfWordsOnly()
     {
         Assert.Equal("CMD: Main per-item command line.", CmdEditorControl.HelpFor("CMD"));
+        Assert.Equal("$c: Current item counter.", CmdEditorControl.HelpFor("$c"));
+        Assert.Equal("$C: Current item counter with fixed width.", CmdEditorControl.HelpFor("$C"));
         Assert.Null(CmdEditorControl.HelpFor("echo"));
         Assert.Null(CmdEditorControl.HelpFor(null));
     }

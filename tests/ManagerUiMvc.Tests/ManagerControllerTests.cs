@@ -9,7 +9,7 @@ public sealed class ManagerControllerTests : IDisposable
 {
     private const string Sample =
         "[default]\neditor=vi $f\nshell=bash\ndebug=1\n" +
-        "[shell.bash]\nextension=sh\nreplace=a b\n[Shell.Pwsh]\nextension=ps1\n" +
+        "[shell.bash]\nextension=sh\noutput_type=utf16\nreplace=a b\n[Shell.Pwsh]\nextension=ps1\n" +
         "[Build]\nshell=bash\ncmd=echo one\n; in cmd\n[Deploy]\ncmd=echo deploy\n";
 
     private readonly string _folder = TestSupport.NewFolder();
@@ -50,6 +50,7 @@ public sealed class ManagerControllerTests : IDisposable
         Assert.Equal(["Build", "Deploy"], lists[1].Items.Cast<string>());
         Assert.Equal(("vi $f", "bash", "1"), (form.DefaultEditorText, form.DefaultShellText, form.DebugText));
         Assert.Equal(("bash", "sh", "a b"), (form.SelectedShellName, form.ShellEditor.Extension, form.ShellEditor.ReplaceLinesText));
+        Assert.Equal("utf-16le", form.ShellEditor.OutputType);
         Assert.Equal("echo one\n; in cmd", form.CommandEditor.CmdText.Replace("\r\n", "\n"));
     }
 
