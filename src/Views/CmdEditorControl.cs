@@ -23,7 +23,7 @@ public sealed class CmdEditorControl : UserControl
     /// <summary>
     /// The painted text keeps the font it is given, so these live as long as the control.
     /// </summary>
-    private readonly System.Collections.Generic.Dictionary<FontStyle, Font> _styleFonts = new();
+    private readonly Dictionary<FontStyle, Font> _styleFonts = new();
 
     /// <summary>
     /// Keyword groups match whole words in any case, so "ECHO" is coloured and "echoes" is not.
@@ -391,7 +391,7 @@ public sealed class CmdEditorControl : UserControl
 
         foreach (var regex in patterns)
         {
-            foreach (System.Text.RegularExpressions.Match match in regex.Matches(text))
+            foreach (Match match in regex.Matches(text))
             {
                 _editor.Select(match.Index, match.Length);
                 _editor.SelectionColor = color;
@@ -406,7 +406,7 @@ public sealed class CmdEditorControl : UserControl
     /// Hover help keyed by the exact text GetTokenAt returns. Keys compare by case, so pairs such
     /// as $d and $D keep their own help.
     /// </summary>
-    private static readonly System.Collections.Generic.Dictionary<string, string> TokenHelp =
+    private static readonly Dictionary<string, string> TokenHelp =
         new(StringComparer.Ordinal)
     {
         ["$f"]   = "Full path of the current input item.",

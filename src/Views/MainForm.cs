@@ -1409,7 +1409,7 @@ public sealed class MainForm : Form, IManagerView
     private static void ExplainIniToHtml(string iniPath, string htmlPath)
     {
         var lines = File.ReadAllLines(iniPath);
-        var sb = new System.Text.StringBuilder();
+        var sb = new StringBuilder();
         sb.AppendLine("<!doctype html><html><head><meta charset=\"utf-8\"><title>utcbl64 tmpIni explained</title>");
         sb.AppendLine("<style>body{font-family:Segoe UI,Arial,sans-serif;margin:18px;color:#222}");
         sb.AppendLine("h1{font-size:18px;margin-bottom:4px}h2{font-size:14px;color:#0a5;margin-top:18px}");
