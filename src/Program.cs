@@ -31,9 +31,7 @@ internal static class Program
 
         var view = new MainForm(developerEnabled);
         var service = new IniConfigService();
-#pragma warning disable IDE0059
-        var controller = new ManagerController(view, service, launchPath);
-#pragma warning restore IDE0059
+        _ = new ManagerController(view, service, launchPath);
 
         Application.Run(view);
     }
@@ -81,8 +79,7 @@ internal static class Program
                 continue;
 
             // Returned whether or not the ini file exists.
-            var iniPath = Path.Combine(Path.GetDirectoryName(exePath) ?? expanded, "utcbl64.ini");
-            return iniPath;
+            return Path.Combine(Path.GetDirectoryName(exePath) ?? expanded, "utcbl64.ini");
         }
 
         return null;

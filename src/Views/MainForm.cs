@@ -959,8 +959,7 @@ public sealed class MainForm : Form, IManagerView
                 var tempIni = GenerateTempIniBodyAndSave();
 
                 // Success only means the editor process was started; it is not awaited.
-                var ok = TryOpenInEditor(DefaultEditorText, tempIni, out var openErr);
-                if (!ok)
+                if (!TryOpenInEditor(DefaultEditorText, tempIni, out var openErr))
                 {
                     output.Text = openErr;
                     return;
