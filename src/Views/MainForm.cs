@@ -890,9 +890,9 @@ public sealed class MainForm : Form, IManagerView
                 return;
             }
 
-            if (!TryOpenInEditor(DefaultEditorText, ini, out var err2))
+            if (!TryOpenInEditor(DefaultEditorText, ini, out var openErr))
             {
-                output.Text = err2;
+                output.Text = openErr;
             }
         };
 
@@ -923,12 +923,12 @@ public sealed class MainForm : Form, IManagerView
                 cmdLine = "echo " + expr;
             }
 
-            var textPluginPath = Superwdx64PathText.Trim();
-            if (string.IsNullOrWhiteSpace(textPluginPath))
+            var superwdx64Path = Superwdx64PathText.Trim();
+            if (string.IsNullOrWhiteSpace(superwdx64Path))
             {
                 // With no plugin path configured, superwdx64.wdx64 beside the manager executable
                 // is written instead, whether or not that file exists.
-                textPluginPath = Path.Combine(AppContext.BaseDirectory, "superwdx64.wdx64");
+                superwdx64Path = Path.Combine(AppContext.BaseDirectory, "superwdx64.wdx64");
             }
 
             // [default] and [My_Test] both select shell=dummy, which is defined right here, so the
@@ -938,7 +938,7 @@ public sealed class MainForm : Form, IManagerView
                        "[default]\r\n" +
                        "shell=dummy\r\n" +
                        (string.IsNullOrWhiteSpace(DefaultEditorText) ? string.Empty : $"editor={DefaultEditorText.Trim()}\r\n") +
-                       $"superwdx64={textPluginPath}\r\n\r\n" +
+                       $"superwdx64={superwdx64Path}\r\n\r\n" +
                        "[shell.dummy]\r\n" +
                        "extension=cmd\r\n" +
                        "exec=C:\\Windows\\System32\\cmd.exe /c $o\r\n" +
@@ -1446,9 +1446,9 @@ public sealed class MainForm : Form, IManagerView
                 // A header needs both brackets on the trimmed line. "[x] ; note" fails that test
                 // and, having no '=', is reported as an inline flag.
                 currentSection = line[1..^1];
-                if (SectionExplanations.TryGetValue(currentSection, out var sexp))
+                if (SectionExplanations.TryGetValue(currentSection, out var sectionExplanation))
                 {
-                    exp = "Section: " + sexp;
+                    exp = "Section: " + sectionExplanation;
                 }
                 else if (currentSection.StartsWith("shell.", StringComparison.OrdinalIgnoreCase))
                 {
@@ -1477,9 +1477,9 @@ public sealed class MainForm : Form, IManagerView
                     // and value "echo a=b".
                     var key = line[..eq].Trim();
                     var val = line[(eq + 1)..].Trim();
-                    if (DirectiveExplanations.TryGetValue(key, out var dx))
+                    if (DirectiveExplanations.TryGetValue(key, out var directiveExplanation))
                     {
-                        exp = $"<b>{System.Net.WebUtility.HtmlEncode(key)}</b> = <code>{System.Net.WebUtility.HtmlEncode(val)}</code><br/>{dx}";
+                        exp = $"<b>{System.Net.WebUtility.HtmlEncode(key)}</b> = <code>{System.Net.WebUtility.HtmlEncode(val)}</code><br/>{directiveExplanation}";
                     }
                     else
                     {
