@@ -745,7 +745,7 @@ public sealed class MainForm : Form, IManagerView
         panel.Controls.Add(lblFile);
 
         // Looks for wl.lst four levels above the output folder. For an output folder like
-        // R\ManagerUiMvc\bin\Debug\net8.0-windows\ this resolves to R\wl.lst.
+        // R\src\bin\Debug\net48\ this resolves to R\wl.lst.
         var defaultInput = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "wl.lst");
         // If that file is absent, the box starts with the INI path text as it stands when the
         // constructor builds this tab.
